@@ -21,8 +21,7 @@ namespace VSHub
 		public static ViEmuPos NullPos = new ViEmuPos(uint.MaxValue,uint.MaxValue);
 
 		/// <summary>
-		/// Named like operator methods but declared as ordinary instance methods, so == and &lt; on
-		/// ViEmuPos still do not compile; callers must call these by name.
+		/// The comparisons, by line and then column; the operators below call them.
 		/// </summary>
 		public Boolean op_Equality(ViEmuPos other)
 		{
@@ -54,6 +53,16 @@ namespace VSHub
 		{
 			return (Line > other.Line || (Line == other.Line && Col >= other.Col));
 		}
+
+		public static bool operator ==(ViEmuPos a, ViEmuPos b) { return a.op_Equality(b); }
+		public static bool operator !=(ViEmuPos a, ViEmuPos b) { return a.op_Inequality(b); }
+		public static bool operator <(ViEmuPos a, ViEmuPos b) { return a.op_LessThan(b); }
+		public static bool operator >(ViEmuPos a, ViEmuPos b) { return a.op_GreaterThan(b); }
+		public static bool operator <=(ViEmuPos a, ViEmuPos b) { return a.op_LessThanOrEqual(b); }
+		public static bool operator >=(ViEmuPos a, ViEmuPos b) { return a.op_GreaterThanOrEqual(b); }
+
+		public override bool Equals(object obj) { return (obj is ViEmuPos) && op_Equality((ViEmuPos)obj); }
+		public override int GetHashCode() { return (int)(Line * 31 + Col); }
 
 		public ViEmuPos(uint _line, uint _col)
 		{

@@ -100,6 +100,9 @@ namespace VSHub
             OleMenuCommand menu_ViEmuEnterLicense = new OleMenuCommand(new EventHandler(OnViEmuEnterLicense), new CommandID(ViEmuGuids.guidViEmuTenCmdSet, 2010));
             ms_qMenuSrvc.AddCommand(menu_ViEmuEnterLicense); 
 
+            // The keypress commands that SetViEmuKeybindings binds.
+            KeypressCommands.CreateCommands(ms_qMenuSrvc);
+
             // The flag is set only after every command is added, so an exception part way leaves
             // the menu open to a retry.
             ms_menuCreated = true;

@@ -152,7 +152,7 @@ namespace VSHub
 
         public bool UpdateVSSelection()
         {
-            if (ViEmu.Module.UseWPFSel)
+            if (ViEmuModule.UseWPFSel)
             {
                 // We have to operate WPF's selection directly:
                 if (m_bHaveSel)
@@ -181,7 +181,7 @@ namespace VSHub
                             case TextRangeType.LINES:
                                 {
                                     // This is the equivalent of the 'ah'/'aH' text object to select entire lines,
-                                    posWPFSelBeg = ViEmu.Module.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, posWPFSelBeg.Line);
+                                    posWPFSelBeg = ViEmuModule.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, posWPFSelBeg.Line);
 
                                     uint nPosSelEndLine = posWPFSelEnd.Line;
                                     // The last line has no line break after it, so the end can
@@ -192,7 +192,7 @@ namespace VSHub
                                     if (bSelectionNotLastLine)
                                         posWPFSelEnd = new ViEmuPos(nPosSelEndLine + 1, 0);
                                     else
-                                        posWPFSelEnd = ViEmu.Module.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelEndLine);
+                                        posWPFSelEnd = ViEmuModule.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelEndLine);
 
                                     // Whole-line selections are sent to the editor in stream mode.
                                     break;
@@ -201,8 +201,8 @@ namespace VSHub
                                 {
                                     // A single-column block selection needs one extra column, else no
                                     // character would be selected.
-                                    int col_start = ViEmu.Module.GetWPFLineGraphicalColumn(m_qView, posWPFSelBeg);
-                                    int col_end = ViEmu.Module.GetWPFLineGraphicalColumn(m_qView, posWPFSelEnd);
+                                    int col_start = ViEmuModule.GetWPFLineGraphicalColumn(m_qView, posWPFSelBeg);
+                                    int col_end = ViEmuModule.GetWPFLineGraphicalColumn(m_qView, posWPFSelEnd);
                                     // Start and end in the same graphical column give a zero-width
                                     // box, so the start is moved one column over to cover one
                                     // character per line.
@@ -309,8 +309,8 @@ namespace VSHub
                                 ViEmuPos blockPosSelEnd = bIsForwardSelection ? m_posSelEnd : m_posSelBeg;
 
                                 // Obtain correct line and col length:
-                                blockPosSelBeg = ViEmu.Module.GetWPFCorrectedBlockPos(m_qView, blockPosSelBeg);
-                                blockPosSelEnd = ViEmu.Module.GetWPFCorrectedBlockPos(m_qView, blockPosSelEnd);
+                                blockPosSelBeg = ViEmuModule.GetWPFCorrectedBlockPos(m_qView, blockPosSelBeg);
+                                blockPosSelEnd = ViEmuModule.GetWPFCorrectedBlockPos(m_qView, blockPosSelEnd);
 
                                 // Be aware that the padded character positions make sure when creating
                                 // the selection that it follows the selection precisely by including
@@ -331,9 +331,9 @@ namespace VSHub
                                     var new_beg = new ViEmuPos(n, col_start);
                                     // Padded positions let short lines still show the block at the
                                     // right columns, padding included.
-                                    ViEmuPos start = ViEmu.Module.GetPaddedPos(m_qView, new_beg);
+                                    ViEmuPos start = ViEmuModule.GetPaddedPos(m_qView, new_beg);
                                     var new_end = new ViEmuPos(n, col_end);
-                                    ViEmuPos end = ViEmu.Module.GetPaddedPos(m_qView, new_end);
+                                    ViEmuPos end = ViEmuModule.GetPaddedPos(m_qView, new_end);
                                     // Padding on short lines can swap the column order, so the
                                     // ends are put in ascending order before painting.
                                     if (start.Col <= end.Col)
@@ -361,7 +361,7 @@ namespace VSHub
 
         public void UpdateInternalSelection()
         {
-            if (ViEmu.Module.UseWPFSel)
+            if (ViEmuModule.UseWPFSel)
             {
                 ITextSelection qSel = WpfSelection();
                 if (qSel != null && HaveWpfSel())
@@ -394,7 +394,7 @@ namespace VSHub
             ITextSelection wpfSelection = WpfSelection();
             // IsEmpty equal to m_bHaveVSSel means they disagree: the editor is empty while a
             // selection was recorded, or the other way round.
-            if (ViEmu.Module.UseWPFSel && wpfSelection.IsEmpty == m_bHaveVSSel)
+            if (ViEmuModule.UseWPFSel && wpfSelection.IsEmpty == m_bHaveVSSel)
             {
                 return (false);
             }
@@ -450,14 +450,14 @@ namespace VSHub
                 if (nPosSelBeg > nPosSelEnd)
                 {
                     // Selection is bottom-up
-                    pPosBeg = ViEmu.Module.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelBeg);
-                    pPosEnd = ViEmu.Module.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, m_posSelEnd.Line);
+                    pPosBeg = ViEmuModule.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelBeg);
+                    pPosEnd = ViEmuModule.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, m_posSelEnd.Line);
                 }
                 else
                 {
                     // Selection is top-down
-                    pPosEnd = ViEmu.Module.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelEnd);
-                    pPosBeg = ViEmu.Module.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, m_posSelBeg.Line);
+                    pPosEnd = ViEmuModule.GetEndColumnPos(m_qView.ViewWPF.TextSnapshot, nPosSelEnd);
+                    pPosBeg = ViEmuModule.GetStartColumnPos(m_qView.ViewWPF.TextSnapshot, m_posSelBeg.Line);
                 }
             }
         }
@@ -468,7 +468,7 @@ namespace VSHub
             ViEmuRange range = new ViEmuRange(start, end, TextRangeType.NONE);
 
             // Only one painting path is used per call, chosen by the module setting.
-            if (ViEmu.Module.UseSelectionTaggers) // optimized approach using the selection taggers
+            if (ViEmuModule.UseSelectionTaggers) // optimized approach using the selection taggers
             {
                 foreach (var tagger in m_lstSelectionMarkers)
                     tagger.SetSelection(start.Line, start.Col, end.Line, end.Col);
@@ -509,10 +509,10 @@ namespace VSHub
 
             // Only with the native selection and outside EDIT mode is an outside change taken up,
             // which resets key processing and restores the caret shape for the current mode.
-            if (ViEmu.Module.UseWPFSel && Hub.Get().GetViMode() != ViMode.EDIT && m_qView.CheckExternalChanges(true))
+            if (ViEmuModule.UseWPFSel && Hub.Get().GetViMode() != ViMode.EDIT && m_qView.CheckExternalChanges(true))
             {
                 m_qView.KeyProcessor.ResetFromExternalChanges();
-                m_qView.Caret.SetCaretType(ViEmu.Module.GetCaretType(Hub.Get().GetViCore()));
+                m_qView.Caret.SetCaretType(ViEmuModule.GetViCaretType(Hub.Get().GetViCore()));
             }
         }
 
