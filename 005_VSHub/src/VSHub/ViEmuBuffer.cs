@@ -25,6 +25,12 @@ namespace VSHub
         public ViEmuBuffer(ITextBuffer _qVsBuffer, IVsTextLines _qLines)
         {
             m_qVsBuffer = _qVsBuffer;
+            // A buffer whose views all closed keeps its classifier, which the next views use again.
+            ViEmuClassifier qClassifier;
+            if (_qVsBuffer.Properties.TryGetProperty(typeof(ViEmuClassifier), out qClassifier))
+            {
+                m_lstClassifiers.Add(qClassifier);
+            }
             m_qListener = new ViEmuListener();
             m_qListener.Advise(this, _qLines);
         }
