@@ -4,6 +4,7 @@
 // ViEmuSelection, ViEmuSearch, ViEmuCaret); it has no counts, registers, mappings or command line
 // beyond the '/' search.
 using System;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.VisualStudio.Text;
@@ -71,7 +72,7 @@ namespace nglib
             m_qView = _qView;
             if (_qView.Caret != null)
             {
-                m_posCursor = _qView.Caret.GetInternalPos();
+                m_posCursor = CaretPos();
             }
             if (_qView.Selection.HaveInternalSel())
             {
@@ -98,7 +99,7 @@ namespace nglib
             }
             if (_qView.Caret != null)
             {
-                m_posCursor = _qView.Caret.GetInternalPos();
+                m_posCursor = CaretPos();
             }
 
             bool bTaken;
@@ -449,7 +450,24 @@ namespace nglib
 
         ViEmuPos CursorAfterSplit()
         {
-            return (m_qView.Caret != null) ? m_qView.Caret.GetInternalPos() : new ViEmuPos(m_posCursor.Line + 1, 0);
+            return (m_qView.Caret != null) ? CaretPos() : new ViEmuPos(m_posCursor.Line + 1, 0);
+        }
+
+        /// <summary>
+        /// The caret is drawn with WPF, so the methods that reach it stay apart from the rest and
+        /// run only where the view has one.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        ViEmuPos CaretPos()
+        {
+            return m_qView.Caret.GetInternalPos();
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void ShowCaret()
+        {
+            m_qView.Caret.SetInternalPos(m_posCursor);
+            m_qView.Caret.SetCaretType(ViEmuModule.GetViCaretType(this));
         }
 
         void ClampCursor()
@@ -480,12 +498,17 @@ namespace nglib
                 {
                     VisualCharRange(out beg, out end);
                 }
+                else if (m_eSelType == TextRangeType.BLOCK)
+                {
+                    // The block's right edge is shown exclusive, so it goes one past the last column.
+                    beg = new ViEmuPos(m_posAnchor.Line, Math.Min(m_posAnchor.Col, m_posCursor.Col));
+                    end = new ViEmuPos(m_posCursor.Line, Math.Max(m_posAnchor.Col, m_posCursor.Col) + 1);
+                }
             }
             m_qView.Selection.SetInternalSelection(beg, end, m_eMode == ViMode.SELECT ? m_eSelType : TextRangeType.NONE);
             if (m_qView.Caret != null)
             {
-                m_qView.Caret.SetInternalPos(m_posCursor);
-                m_qView.Caret.SetCaretType(ViEmuModule.GetViCaretType(this));
+                ShowCaret();
             }
             m_qView.UpdateVSCursorAndSelection();
         }

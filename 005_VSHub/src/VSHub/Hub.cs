@@ -55,6 +55,8 @@ namespace VSHub
                 bFirstStart = (qKey == null);
             }
 
+            // The trial is judged anew at every start; a licence step that fails leaves it ended.
+            Module1.g_bTrialRunning = false;
             try
             {
                 ViEmuProt.InitializeLicenseStuff(m_qProductData);
@@ -183,11 +185,12 @@ namespace VSHub
         }
 
         /// <summary>
-        /// The folder of VSHub.dll, where the documentation page is shipped.
+        /// The folder VSHub.dll was loaded from, where the documentation page is shipped (the
+        /// original folder, also where the assembly was shadow-copied).
         /// </summary>
         public string GetInstallationFolder()
         {
-            return Path.GetDirectoryName(typeof(Hub).Assembly.Location);
+            return Path.GetDirectoryName(new Uri(typeof(Hub).Assembly.CodeBase).LocalPath);
         }
 
         /// <summary>

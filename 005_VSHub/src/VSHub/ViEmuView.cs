@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
@@ -63,6 +64,7 @@ namespace VSHub
         /// <summary>
         /// Kept apart from Initialize because the caret's drawing needs WPF.
         /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
         void InitializeCaret()
         {
             Caret = new ViEmuCaret();
@@ -91,9 +93,18 @@ namespace VSHub
         {
             if (Caret != null)
             {
-                Caret.UpdateVSCaretPos();
+                UpdateVSCaretPos();
             }
             Selection.UpdateVSSelection();
+        }
+
+        /// <summary>
+        /// Kept apart because the caret needs WPF.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void UpdateVSCaretPos()
+        {
+            Caret.UpdateVSCaretPos();
         }
 
         /// <summary>
