@@ -8,6 +8,9 @@ using Microsoft.VisualStudio.Utilities;
 
 namespace VSHub
 {
+    // Every part below waits for the package to have initialised the Hub: before that there are
+    // no editor services, preferences or engine to work with.
+
     /// <summary>
     /// Makes the ViEmuView of every editable text view and disposes it when the view closes.
     /// </summary>
@@ -18,9 +21,16 @@ namespace VSHub
     {
         public void TextViewCreated(IWpfTextView textView)
         {
+            if (!Module1.g_HubExists)
+            {
+                return;
+            }
             try
             {
                 ViEmuView qView = ViEmuView.FromWpfView(textView);
+                // Made now, since the selection asks the key processor about every selection
+                // change, including those before the editor asks for key processors.
+                ViEmuKeyProcessorProvider.ProcessorFor(qView);
                 textView.Closed += (s, e) =>
                 {
                     qView.Dispose();
@@ -46,14 +56,25 @@ namespace VSHub
     {
         public KeyProcessor GetAssociatedProcessor(IWpfTextView wpfTextView)
         {
-            ViEmuView qView = ViEmuView.FromWpfView(wpfTextView);
-            if (qView.KeyProcessor == null)
+            if (!Module1.g_HubExists)
+            {
+                return null;
+            }
+            return ProcessorFor(ViEmuView.FromWpfView(wpfTextView));
+        }
+
+        /// <summary>
+        /// The view's one key processor, made and initialised on first request.
+        /// </summary>
+        internal static ViEmuKeyProcessor ProcessorFor(ViEmuView _qView)
+        {
+            if (_qView.KeyProcessor == null)
             {
                 ViEmuKeyProcessor qProcessor = new ViEmuKeyProcessor();
-                qProcessor.Initialize(qView);
-                qView.KeyProcessor = qProcessor;
+                qProcessor.Initialize(_qView);
+                _qView.KeyProcessor = qProcessor;
             }
-            return qView.KeyProcessor;
+            return _qView.KeyProcessor;
         }
     }
 
@@ -69,6 +90,10 @@ namespace VSHub
 
         public IClassifier GetClassifier(ITextBuffer textBuffer)
         {
+            if (!Module1.g_HubExists)
+            {
+                return null;
+            }
             return textBuffer.Properties.GetOrCreateSingletonProperty(typeof(ViEmuClassifier), () =>
             {
                 ViEmuClassifier qClassifier = new ViEmuClassifier(textBuffer, m_qClassificationRegistry);
@@ -89,17 +114,8 @@ namespace VSHub
     {
         public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
         {
-            IWpfTextView qViewWPF = textView as IWpfTextView;
-            if (qViewWPF == null || buffer != textView.TextBuffer)
-            {
-                return null;
-            }
-            return qViewWPF.Properties.GetOrCreateSingletonProperty(typeof(ViEmuHLSearchTagger), () =>
-            {
-                ViEmuHLSearchTagger qTagger = new ViEmuHLSearchTagger(buffer);
-                ViEmuView.FromWpfView(qViewWPF).Search.AddHLSearchMarker(qTagger);
-                return qTagger;
-            }) as ITagger<T>;
+            return ViEmuViewTaggers.GetOrCreate(textView, buffer, () => new ViEmuHLSearchTagger(buffer),
+                (qView, qTagger) => qView.Search.AddHLSearchMarker(qTagger)) as ITagger<T>;
         }
     }
 
@@ -114,17 +130,31 @@ namespace VSHub
     {
         public ITagger<T> CreateTagger<T>(ITextView textView, ITextBuffer buffer) where T : ITag
         {
-            IWpfTextView qViewWPF = textView as IWpfTextView;
-            if (qViewWPF == null || buffer != textView.TextBuffer)
+            return ViEmuViewTaggers.GetOrCreate(textView, buffer, () => new ViEmuSelectionTagger(buffer),
+                (qView, qTagger) => qView.Selection.AddSelectionMarker(qTagger)) as ITagger<T>;
+        }
+    }
+
+    internal static class ViEmuViewTaggers
+    {
+        /// <summary>
+        /// One tagger of a kind for the view's own buffer, made on first request and handed to the
+        /// part of the ViEmuView that fills it.
+        /// </summary>
+        public static TTagger GetOrCreate<TTagger>(ITextView _qTextView, ITextBuffer _qBuffer, Func<TTagger> _fnMake, Action<ViEmuView, TTagger> _fnHandOn)
+            where TTagger : class
+        {
+            IWpfTextView qViewWPF = _qTextView as IWpfTextView;
+            if (!Module1.g_HubExists || qViewWPF == null || _qBuffer != _qTextView.TextBuffer)
             {
                 return null;
             }
-            return qViewWPF.Properties.GetOrCreateSingletonProperty(typeof(ViEmuSelectionTagger), () =>
+            return qViewWPF.Properties.GetOrCreateSingletonProperty(typeof(TTagger), () =>
             {
-                ViEmuSelectionTagger qTagger = new ViEmuSelectionTagger(buffer);
-                ViEmuView.FromWpfView(qViewWPF).Selection.AddSelectionMarker(qTagger);
+                TTagger qTagger = _fnMake();
+                _fnHandOn(ViEmuView.FromWpfView(qViewWPF), qTagger);
                 return qTagger;
-            }) as ITagger<T>;
+            });
         }
     }
 
