@@ -96,4 +96,14 @@ public class BufferOpsTests
         Assert.Equal(1, virt.VirtualSpaces);
         Assert.Equal(new ViEmuPos(1, 2), Conversions.ViEmuPosFromSnapshotPoint(new SnapshotPoint(qSnapshot, 6)));
     }
+
+    [Fact]
+    public void BlockColumnsCountTabsToTheNextStopAndPadShortLines()
+    {
+        ViEmuView qView = TestEnvironment.MakeView("a\tbc\r\nxy");
+        Assert.Equal(5, ViEmuModule.GetWPFLineGraphicalColumn(qView, new ViEmuPos(0, 3)));
+        Assert.Equal(new ViEmuPos(0, 6), ViEmuModule.GetWPFCorrectedBlockPos(qView, new ViEmuPos(0, uint.MaxValue)));
+        Assert.Equal(new ViEmuPos(0, 1), ViEmuModule.GetPaddedPos(qView, new ViEmuPos(0, 3)));
+        Assert.Equal(new ViEmuPos(1, 5), ViEmuModule.GetPaddedPos(qView, new ViEmuPos(1, 5)));
+    }
 }
