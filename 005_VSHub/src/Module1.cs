@@ -177,9 +177,9 @@ internal static class Module1
 
     #region Licence and trial
 
-    static RegistryKey OpenProductKey()
+    static string ProductKeyName()
     {
-        return Registry.CurrentUser.CreateSubKey(@"Software\" + LicenseData.ShortNameForNewKey);
+        return @"Software\" + LicenseData.ShortNameForNewKey;
     }
 
     /// <summary>
@@ -187,7 +187,7 @@ internal static class Module1
     /// </summary>
     public static void vep_WriteTrialPeriodControlItemsIfFirstTime(ProductData _productData)
     {
-        using (RegistryKey qKey = OpenProductKey())
+        using (RegistryKey qKey = Registry.CurrentUser.CreateSubKey(ProductKeyName()))
         {
             if (qKey.GetValue(ms_strFirstRunValue) == null)
             {
@@ -202,10 +202,10 @@ internal static class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     public static bool vep_CheckRegistered()
     {
-        using (RegistryKey qKey = OpenProductKey())
+        using (RegistryKey qKey = Registry.CurrentUser.OpenSubKey(ProductKeyName()))
         {
-            string strName = qKey.GetValue("LicenseName") as string;
-            string strKey = qKey.GetValue("LicenseKey") as string;
+            string strName = (qKey != null) ? qKey.GetValue("LicenseName") as string : null;
+            string strKey = (qKey != null) ? qKey.GetValue("LicenseKey") as string : null;
             if (strName == null || strKey == null)
             {
                 return false;
@@ -221,10 +221,10 @@ internal static class Module1
     public static void ark(ProductData _productData)
     {
         g_bTrialRunning = false;
-        using (RegistryKey qKey = OpenProductKey())
+        using (RegistryKey qKey = Registry.CurrentUser.OpenSubKey(ProductKeyName()))
         {
             DateTime firstRun;
-            string strFirstRun = qKey.GetValue(ms_strFirstRunValue) as string;
+            string strFirstRun = (qKey != null) ? qKey.GetValue(ms_strFirstRunValue) as string : null;
             if (strFirstRun != null
                 && DateTime.TryParseExact(strFirstRun, ms_strDateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out firstRun)
                 && firstRun <= DateTime.Today
