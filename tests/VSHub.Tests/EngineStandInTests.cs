@@ -91,25 +91,19 @@ public class EngineStandInTests
         ViEmuView qView = TestEnvironment.MakeView("one two\r\nTwo three");
         Type(qView, "/tw");
         Assert.Equal(ViMode.EDIT, Hub.Get().GetViMode());
-        Assert.Equal(new[] { "ViEmu Incremental Search:tw" }, Classified(qView));
+        Assert.Equal(new[] { "ViEmu Incremental Search:tw" }, TestEnvironment.Classified(qView));
         Type(qView, "o\rx");
         Assert.Equal("one wo\r\nTwo three", TestEnvironment.Text(qView));
-        Assert.Empty(Classified(qView));
+        Assert.Empty(TestEnvironment.Classified(qView));
 
         // The next match, past the cursor and ignoring case; Escape leaves the cursor in place.
         Type(qView, "/wo\rx/three\x1bx");
         Assert.Equal("one wo\r\nT three", TestEnvironment.Text(qView));
     }
 
-    static string[] Classified(ViEmuView _qView)
-    {
-        ITextSnapshot qSnapshot = _qView.Buffer.VsBuffer.CurrentSnapshot;
-        return _qView.Buffer.GetClassifiers()[0].GetClassificationSpans(new SnapshotSpan(qSnapshot, 0, qSnapshot.Length))
-            .Select(s => s.ClassificationType.Classification + ":" + s.Span.GetText()).ToArray();
-    }
 
     static string[] Visual(ViEmuView _qView)
     {
-        return Classified(_qView).Where(s => s.StartsWith("ViEmu Visual Range:")).Select(s => s.Substring(19)).ToArray();
+        return TestEnvironment.Classified(_qView).Where(s => s.StartsWith("ViEmu Visual Range:")).Select(s => s.Substring(19)).ToArray();
     }
 }

@@ -14,12 +14,6 @@ public class HighlightTests
         TestEnvironment.FirstStart();
     }
 
-    static string[] Classified(ViEmuView _qView)
-    {
-        ITextSnapshot qSnapshot = _qView.Buffer.VsBuffer.CurrentSnapshot;
-        return _qView.Buffer.GetClassifiers()[0].GetClassificationSpans(new SnapshotSpan(qSnapshot, 0, qSnapshot.Length))
-            .Select(s => s.ClassificationType.Classification + ":" + s.Span.GetText()).ToArray();
-    }
 
     /// <summary>
     /// A native search for the pattern, as the engine hands it over.
@@ -46,7 +40,7 @@ public class HighlightTests
         qClassifier.Add_VisualRange(new ViEmuRange(new ViEmuPos(0, 6), new ViEmuPos(1, 2), TextRangeType.NONE));
         qClassifier.Add_HLSearchRange(new ViEmuRange(new ViEmuPos(0, 0), new ViEmuPos(0, 5), TextRangeType.ViChar));
         qClassifier.Set_IncSearchRange(new ViEmuRange(new ViEmuPos(1, 2), new ViEmuPos(1, 9), TextRangeType.ViChar));
-        Assert.Equal(new[] { "ViEmu Visual Range:beta\r\nga", "ViEmu HLSearch:alpha", "ViEmu Incremental Search:mma" }, Classified(qView));
+        Assert.Equal(new[] { "ViEmu Visual Range:beta\r\nga", "ViEmu HLSearch:alpha", "ViEmu Incremental Search:mma" }, TestEnvironment.Classified(qView));
 
         ITextSnapshot qSnapshot = qView.Buffer.VsBuffer.CurrentSnapshot;
         Assert.Equal(new[] { "et" }, qClassifier.GetClassificationSpans(new SnapshotSpan(qSnapshot, 7, 2)).Select(s => s.Span.GetText()));
@@ -54,7 +48,7 @@ public class HighlightTests
         qClassifier.Remove_HLSearchRanges(new ViEmuRange(new ViEmuPos(0, 0), new ViEmuPos(0, 10), TextRangeType.ViChar));
         qClassifier.Clear_VisualRanges();
         qClassifier.Clear_IncSearchRange();
-        Assert.Empty(Classified(qView));
+        Assert.Empty(TestEnvironment.Classified(qView));
     }
 
     [Fact]
@@ -114,18 +108,18 @@ public class HighlightTests
         search_t* pSearch = MakeSearch("foo", 0);
         qView.Search.HighlightSearch(pSearch, true, false);
         qView.Search.LowLevelRescanHLS(new ViEmuPos(0, 0), new ViEmuPos(1, 7));
-        Assert.Equal(new[] { "Foo", "foo", "FOO" }, Classified(qView).Select(s => s.Split(':')[1]));
+        Assert.Equal(new[] { "Foo", "foo", "FOO" }, TestEnvironment.Classified(qView).Select(s => s.Split(':')[1]));
 
         // Smart case: a capital in the pattern matches case.
         search_t* pCapital = MakeSearch("FOO", 0);
         qView.Search.HighlightSearch(pCapital, true, true);
         qView.Search.LowLevelRescanHLS(new ViEmuPos(0, 0), new ViEmuPos(2, 3));
-        Assert.Equal(new[] { "FOO" }, Classified(qView).Select(s => s.Split(':')[1]));
+        Assert.Equal(new[] { "FOO" }, TestEnvironment.Classified(qView).Select(s => s.Split(':')[1]));
 
         // The search's own match-case flag wins over ignore case.
         search_t* pMatchCase = MakeSearch("foo", 1);
         qView.Search.HighlightSearch(pMatchCase, true, false);
         qView.Search.LowLevelRescanHLS(new ViEmuPos(1, 0), new ViEmuPos(2, 3));
-        Assert.Equal(new[] { "foo" }, Classified(qView).Select(s => s.Split(':')[1]));
+        Assert.Equal(new[] { "foo" }, TestEnvironment.Classified(qView).Select(s => s.Split(':')[1]));
     }
 }

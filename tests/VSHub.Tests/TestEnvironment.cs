@@ -1,3 +1,5 @@
+using System.Linq;
+using Microsoft.VisualStudio.Text;
 using Microsoft.Win32;
 using NGBridge;
 using VSHub;
@@ -56,5 +58,15 @@ static class TestEnvironment
     public static string Text(ViEmuView _qView)
     {
         return _qView.Buffer.VsBuffer.CurrentSnapshot.GetText();
+    }
+
+    /// <summary>
+    /// What the view's classifier reports over the whole text, as "type:text".
+    /// </summary>
+    public static string[] Classified(ViEmuView _qView)
+    {
+        ITextSnapshot qSnapshot = _qView.Buffer.VsBuffer.CurrentSnapshot;
+        return _qView.Buffer.GetClassifiers()[0].GetClassificationSpans(new SnapshotSpan(qSnapshot, 0, qSnapshot.Length))
+            .Select(s => s.ClassificationType.Classification + ":" + s.Span.GetText()).ToArray();
     }
 }

@@ -284,13 +284,7 @@ namespace VSHub
         /// </summary>
         public ViEmuPos FirstNonSpaceInLineFromLineno(ITextSnapshot _qSnapshot, uint _line)
         {
-            string strLine = _qSnapshot.GetLineFromLineNumber((int)_line).GetText();
-            int iCol = 0;
-            while (iCol < strLine.Length && (strLine[iCol] == ' ' || strLine[iCol] == '\t'))
-            {
-                ++iCol;
-            }
-            return new ViEmuPos(_line, (uint)iCol);
+            return FirstColumnNotSkipped(_qSnapshot, _line, ch => ch == ' ' || ch == '\t');
         }
 
         /// <summary>
@@ -298,9 +292,14 @@ namespace VSHub
         /// </summary>
         public ViEmuPos FirstNonWhiteSpaceInLineFromLineno(ITextSnapshot _qSnapshot, uint _line)
         {
+            return FirstColumnNotSkipped(_qSnapshot, _line, Char.IsWhiteSpace);
+        }
+
+        static ViEmuPos FirstColumnNotSkipped(ITextSnapshot _qSnapshot, uint _line, Func<char, bool> _fnSkip)
+        {
             string strLine = _qSnapshot.GetLineFromLineNumber((int)_line).GetText();
             int iCol = 0;
-            while (iCol < strLine.Length && Char.IsWhiteSpace(strLine[iCol]))
+            while (iCol < strLine.Length && _fnSkip(strLine[iCol]))
             {
                 ++iCol;
             }
