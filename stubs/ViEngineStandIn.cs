@@ -103,29 +103,21 @@ namespace nglib
             }
 
             bool bTaken;
-            try
+            switch (m_eMode)
             {
-                switch (m_eMode)
-                {
-                    case ViMode.NGVIEMU_TEXT_INPUT:
-                        bTaken = InsertModeKey(_key);
-                        break;
-                    case ViMode.EDIT:
-                        bTaken = SearchLineKey(_key);
-                        break;
-                    default:
-                        bTaken = CommandModeKey(_key);
-                        break;
-                }
-                if (bTaken)
-                {
-                    SyncView();
-                }
+                case ViMode.NGVIEMU_TEXT_INPUT:
+                    bTaken = InsertModeKey(_key);
+                    break;
+                case ViMode.EDIT:
+                    bTaken = SearchLineKey(_key);
+                    break;
+                default:
+                    bTaken = CommandModeKey(_key);
+                    break;
             }
-            catch (Exception e)
+            if (bTaken)
             {
-                ExceptionHandling.HandleException(e);
-                bTaken = true;
+                SyncView();
             }
             return bTaken;
         }
@@ -177,6 +169,7 @@ namespace nglib
                     }
                     break;
                 case 'l':
+                case ' ':
                     if (m_posCursor.Col + 1 < m_qView.Buffer.GetLineLength(m_posCursor.Line))
                     {
                         ++m_posCursor.Col;

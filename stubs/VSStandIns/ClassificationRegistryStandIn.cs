@@ -39,7 +39,7 @@ namespace VSStandIns
         }
 
         public string Classification { get { return m_strName; } }
-        public bool IsOfType(string type) { return type == m_strName; }
-        public IEnumerable<IClassificationType> BaseTypes { get { return new IClassificationType[0]; } }
+        bool IClassificationType.IsOfType(string type) { throw new NotSupportedException(); }
+        IEnumerable<IClassificationType> IClassificationType.BaseTypes { get { throw new NotSupportedException(); } }
     }
 }

@@ -25,8 +25,6 @@ namespace VSStandIns
 
         public event EventHandler<EditorOptionChangedEventArgs> OptionChanged;
 
-        public object GetOptionValue(string optionId) { return m_dictValues[optionId]; }
-        public T GetOptionValue<T>(string optionId) { return (T)m_dictValues[optionId]; }
         public T GetOptionValue<T>(EditorOptionKey<T> key) { return (T)m_dictValues[key.Name]; }
         public void SetOptionValue<T>(EditorOptionKey<T> key, T value) { SetOptionValue(key.Name, value); }
 
@@ -40,6 +38,8 @@ namespace VSStandIns
             }
         }
 
+        object IEditorOptions.GetOptionValue(string optionId) { throw new NotSupportedException(); }
+        T IEditorOptions.GetOptionValue<T>(string optionId) { throw new NotSupportedException(); }
         bool IEditorOptions.IsOptionDefined(string optionId, bool localScopeOnly) { throw new NotSupportedException(); }
         bool IEditorOptions.IsOptionDefined<T>(EditorOptionKey<T> key, bool localScopeOnly) { throw new NotSupportedException(); }
         bool IEditorOptions.ClearOptionValue(string optionId) { throw new NotSupportedException(); }

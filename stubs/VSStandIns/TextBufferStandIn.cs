@@ -18,7 +18,7 @@ namespace VSStandIns
 
         public TextBufferStandIn(string _strText)
         {
-            m_qSnapshot = new TextSnapshotStandIn(this, _strText);
+            m_qSnapshot = new TextSnapshotStandIn(_strText);
         }
 
         public ITextSnapshot CurrentSnapshot { get { return m_qSnapshot; } }
@@ -41,7 +41,7 @@ namespace VSStandIns
             {
                 throw new ArgumentOutOfRangeException("replaceSpan");
             }
-            m_qSnapshot = new TextSnapshotStandIn(this, strOld.Substring(0, replaceSpan.Start) + replaceWith + strOld.Substring(replaceSpan.End));
+            m_qSnapshot = new TextSnapshotStandIn(strOld.Substring(0, replaceSpan.Start) + replaceWith + strOld.Substring(replaceSpan.End));
             return m_qSnapshot;
         }
 
@@ -73,14 +73,12 @@ namespace VSStandIns
     /// </summary>
     public class TextSnapshotStandIn : ITextSnapshot
     {
-        readonly ITextBuffer m_qBuffer;
         readonly string m_strText;
         readonly List<int> m_lstLineStarts = new List<int>();
         readonly List<int> m_lstLineBreakLengths = new List<int>();
 
-        public TextSnapshotStandIn(ITextBuffer _qBuffer, string _strText)
+        public TextSnapshotStandIn(string _strText)
         {
-            m_qBuffer = _qBuffer;
             m_strText = _strText;
             m_lstLineStarts.Add(0);
             for (int ix = 0; ix < _strText.Length; ++ix)
@@ -96,7 +94,6 @@ namespace VSStandIns
             m_lstLineBreakLengths.Add(0);
         }
 
-        public ITextBuffer TextBuffer { get { return m_qBuffer; } }
         public int Length { get { return m_strText.Length; } }
         public int LineCount { get { return m_lstLineStarts.Count; } }
         public char this[int position] { get { return m_strText[position]; } }
@@ -104,8 +101,6 @@ namespace VSStandIns
         public string GetText() { return m_strText; }
         public string GetText(Span span) { return m_strText.Substring(span.Start, span.Length); }
         public string GetText(int startIndex, int length) { return m_strText.Substring(startIndex, length); }
-        public char[] ToCharArray(int startIndex, int length) { return m_strText.ToCharArray(startIndex, length); }
-        public void CopyTo(int sourceIndex, char[] destination, int destinationIndex, int count) { m_strText.CopyTo(sourceIndex, destination, destinationIndex, count); }
 
         public ITextSnapshotLine GetLineFromLineNumber(int lineNumber)
         {
@@ -116,7 +111,7 @@ namespace VSStandIns
             int iStart = m_lstLineStarts[lineNumber];
             int iBreak = m_lstLineBreakLengths[lineNumber];
             int iEnd = (lineNumber + 1 < m_lstLineStarts.Count) ? m_lstLineStarts[lineNumber + 1] - iBreak : m_strText.Length;
-            return new TextSnapshotLineStandIn(this, lineNumber, iStart, iEnd - iStart, iBreak);
+            return new TextSnapshotLineStandIn(this, lineNumber, iStart, iEnd - iStart);
         }
 
         public int GetLineNumberFromPosition(int position)
@@ -134,17 +129,6 @@ namespace VSStandIns
             return GetLineFromLineNumber(GetLineNumberFromPosition(position));
         }
 
-        public IEnumerable<ITextSnapshotLine> Lines
-        {
-            get
-            {
-                for (int ix = 0; ix < LineCount; ++ix)
-                {
-                    yield return GetLineFromLineNumber(ix);
-                }
-            }
-        }
-
         ITrackingPoint ITextSnapshot.CreateTrackingPoint(int position, PointTrackingMode trackingMode) { throw new NotSupportedException(); }
         ITrackingPoint ITextSnapshot.CreateTrackingPoint(int position, PointTrackingMode trackingMode, TrackingFidelityMode trackingFidelity) { throw new NotSupportedException(); }
         ITrackingSpan ITextSnapshot.CreateTrackingSpan(Span span, SpanTrackingMode trackingMode) { throw new NotSupportedException(); }
@@ -155,6 +139,10 @@ namespace VSStandIns
         void ITextSnapshot.Write(System.IO.TextWriter writer) { throw new NotSupportedException(); }
         IContentType ITextSnapshot.ContentType { get { throw new NotSupportedException(); } }
         ITextVersion ITextSnapshot.Version { get { throw new NotSupportedException(); } }
+        ITextBuffer ITextSnapshot.TextBuffer { get { throw new NotSupportedException(); } }
+        IEnumerable<ITextSnapshotLine> ITextSnapshot.Lines { get { throw new NotSupportedException(); } }
+        char[] ITextSnapshot.ToCharArray(int startIndex, int length) { throw new NotSupportedException(); }
+        void ITextSnapshot.CopyTo(int sourceIndex, char[] destination, int destinationIndex, int count) { throw new NotSupportedException(); }
     }
 
     /// <summary>
@@ -166,29 +154,28 @@ namespace VSStandIns
         readonly int m_iLineNumber;
         readonly int m_iStart;
         readonly int m_iLength;
-        readonly int m_iLineBreakLength;
 
-        public TextSnapshotLineStandIn(ITextSnapshot _qSnapshot, int _iLineNumber, int _iStart, int _iLength, int _iLineBreakLength)
+        public TextSnapshotLineStandIn(ITextSnapshot _qSnapshot, int _iLineNumber, int _iStart, int _iLength)
         {
             m_qSnapshot = _qSnapshot;
             m_iLineNumber = _iLineNumber;
             m_iStart = _iStart;
             m_iLength = _iLength;
-            m_iLineBreakLength = _iLineBreakLength;
         }
 
         public ITextSnapshot Snapshot { get { return m_qSnapshot; } }
         public int LineNumber { get { return m_iLineNumber; } }
         public int Length { get { return m_iLength; } }
-        public int LineBreakLength { get { return m_iLineBreakLength; } }
-        public int LengthIncludingLineBreak { get { return m_iLength + m_iLineBreakLength; } }
         public SnapshotPoint Start { get { return new SnapshotPoint(m_qSnapshot, m_iStart); } }
         public SnapshotPoint End { get { return new SnapshotPoint(m_qSnapshot, m_iStart + m_iLength); } }
-        public SnapshotPoint EndIncludingLineBreak { get { return new SnapshotPoint(m_qSnapshot, m_iStart + LengthIncludingLineBreak); } }
-        public SnapshotSpan Extent { get { return new SnapshotSpan(m_qSnapshot, m_iStart, m_iLength); } }
-        public SnapshotSpan ExtentIncludingLineBreak { get { return new SnapshotSpan(m_qSnapshot, m_iStart, LengthIncludingLineBreak); } }
         public string GetText() { return m_qSnapshot.GetText(m_iStart, m_iLength); }
-        public string GetTextIncludingLineBreak() { return m_qSnapshot.GetText(m_iStart, LengthIncludingLineBreak); }
-        public string GetLineBreakText() { return m_qSnapshot.GetText(m_iStart + m_iLength, m_iLineBreakLength); }
+
+        int ITextSnapshotLine.LineBreakLength { get { throw new NotSupportedException(); } }
+        int ITextSnapshotLine.LengthIncludingLineBreak { get { throw new NotSupportedException(); } }
+        SnapshotPoint ITextSnapshotLine.EndIncludingLineBreak { get { throw new NotSupportedException(); } }
+        SnapshotSpan ITextSnapshotLine.Extent { get { throw new NotSupportedException(); } }
+        SnapshotSpan ITextSnapshotLine.ExtentIncludingLineBreak { get { throw new NotSupportedException(); } }
+        string ITextSnapshotLine.GetTextIncludingLineBreak() { throw new NotSupportedException(); }
+        string ITextSnapshotLine.GetLineBreakText() { throw new NotSupportedException(); }
     }
 }

@@ -72,7 +72,7 @@ public class EngineStandInTests
         Assert.Equal("aef\r\nghijkl\r\nmnopqr", TestEnvironment.Text(qView));
         Assert.Equal(ViMode.Command, Hub.Get().GetViMode());
 
-        Type(qView, "Vj>");
+        Type(qView, "vj>");
         Assert.Equal("    aef\r\n    ghijkl\r\nmnopqr", TestEnvironment.Text(qView));
 
         Type(qView, "j");
@@ -99,6 +99,10 @@ public class EngineStandInTests
         // The next match, past the cursor and ignoring case; Escape leaves the cursor in place.
         Type(qView, "/wo\rx/three\x1bx");
         Assert.Equal("one wo\r\nT three", TestEnvironment.Text(qView));
+
+        // A space joins the pattern.
+        Type(qView, "/e w");
+        Assert.Equal(new[] { "ViEmu Incremental Search:e w" }, TestEnvironment.Classified(qView));
     }
 
 

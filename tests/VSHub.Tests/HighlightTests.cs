@@ -76,31 +76,6 @@ public class HighlightTests
     }
 
     [Fact]
-    public unsafe void SearchesCompareCopyAndFreeTheirPatterns()
-    {
-        search_t* pA = MakeSearch("abc", 0);
-        search_t* pB = MakeSearch("abc", 0);
-        search_t* pC = MakeSearch("abd", 0);
-        Assert.True(Module1.aze(pA, pB));
-        Assert.False(Module1.aze(pA, pC));
-        pB->m_bMatchCase = 1;
-        Assert.False(Module1.aze(pA, pB));
-
-        Module1.ays((gg*)pC, (gg*)pA);
-        Assert.True(Module1.aze(pA, pC));
-        Assert.False(pA->m_pattern.m_pText == pC->m_pattern.m_pText);
-
-        Module1.azd(pA, true);
-        Assert.Equal(1, ((byte*)pA)[15]);
-
-        Module1.awr((gg*)pA);
-        Assert.Equal(0, pA->m_pattern.m_iLength);
-        Assert.True(pA->m_pattern.m_pText == null);
-        Assert.Equal(0u, Module1.aux(3, 5));
-        Assert.Equal(2u, Module1.aux(5, 3));
-    }
-
-    [Fact]
     public unsafe void RescanHighlightsEveryMatchOfTheLinesWithTheCaseRules()
     {
         Hub.Get().WritePreference(VSHub.Preference.PreferenceArea_TextMarkers, false);

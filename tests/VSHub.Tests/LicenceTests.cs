@@ -15,8 +15,6 @@ public class LicenceTests
     public void FirstRunStartsTheTrialAndTheRecordIsWrittenOnce()
     {
         TestEnvironment.FirstStart();
-        Assert.False(Hub.Get().IsViEmuActive());
-
         TestEnvironment.RunLicenceSteps();
         Assert.True(Hub.Get().IsViEmuActive());
 

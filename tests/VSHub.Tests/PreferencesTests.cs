@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.Design;
+using System.Globalization;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.Win32;
 using nglib;
@@ -38,6 +39,7 @@ public class PreferencesTests
         qService = ViEmuMenu.GetMenuCommandService();
         MenuCommand qToggle = qService.FindCommand(new CommandID(ViEmuGuids.guidViEmuTenCmdSet, 2002));
         MenuCommand qKeybindings = qService.FindCommand(new CommandID(ViEmuGuids.guidViEmuTenCmdSet, 2001));
+        MenuCommand qKeypress = qService.FindCommand(new CommandID(ViEmuGuids.guidViEmuTenCmdSet, 3001));
 
         qToggle.Invoke();
         Assert.False(Hub.Get().GetPreference(Preference.PreferenceArea_EnablePlugin));
@@ -45,18 +47,23 @@ public class PreferencesTests
         Assert.False(Module1.g_EnableUIHook);
         Assert.False(qToggle.Checked);
         Assert.False(qKeybindings.Enabled);
+        Assert.Equal(0, qKeypress.OleStatus & (int)Microsoft.VisualStudio.OLE.Interop.OLECMDF.OLECMDF_SUPPORTED);
 
         qToggle.Invoke();
         Assert.True(Hub.Get().IsViEmuActive());
         Assert.True(Module1.g_EnableUIHook);
         Assert.True(qToggle.Checked);
         Assert.True(qKeybindings.Enabled);
+        Assert.NotEqual(0, qKeypress.OleStatus & (int)Microsoft.VisualStudio.OLE.Interop.OLECMDF.OLECMDF_SUPPORTED);
     }
 
     [Fact]
     public void EnablingDoesNotPassAnEndedTrial()
     {
         TestEnvironment.FirstStart();
+        string strThirtyDaysAgo = DateTime.Today.AddDays(-30).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+        Registry.CurrentUser.CreateSubKey(@"Software\ViEmu").SetValue("FirstRun", strThirtyDaysAgo);
+        TestEnvironment.RunLicenceSteps();
         Hub.Get().WritePreference(Preference.PreferenceArea_EnablePlugin, true);
         Assert.False(Hub.Get().IsViEmuActive());
         Assert.False(Module1.g_EnableUIHook);

@@ -28,7 +28,10 @@ namespace InterceptVSLib
             {
                 char cKey = Char.ToLowerInvariant(ms_strKeys[ix]);
                 CommandID qId = new CommandID(ViEmuGuids.guidViEmuTenCmdSet, ms_iFirstCommandId + ix);
-                _qMenuSrvc.AddCommand(new OleMenuCommand((s, e) => OnKeypress(cKey), qId));
+                OleMenuCommand qCommand = new OleMenuCommand((s, e) => OnKeypress(cKey), qId);
+                // While the extension is not active, the key is left to Visual Studio's own command.
+                qCommand.BeforeQueryStatus += (s, e) => qCommand.Supported = Module1.g_EnableUIHook;
+                _qMenuSrvc.AddCommand(qCommand);
             }
         }
 

@@ -250,6 +250,7 @@ namespace VSHub
             {
                 case Preference.PreferenceArea_EnablePlugin:
                     Module1.g_EnableUIHook = IsViEmuActive();
+                    ViEmuView.EnableCarets(Module1.g_EnableUIHook);
                     break;
                 case Preference.PreferenceArea_HLSearch:
                     m_qViCore.GetOptions().Set(ViOption.ViHighlightSearch, _bValue);

@@ -93,7 +93,7 @@ namespace VSHub
         }
 
         /// <summary>
-        /// Escape, Enter, Backspace and Tab by name; a printable key through the intercepted-key
+        /// Escape, Enter, Backspace, Tab and Space by name; a printable key through the intercepted-key
         /// list of the current layout, with Ctrl kept apart unless the layout needs it for the
         /// character.
         /// </summary>
@@ -116,6 +116,9 @@ namespace VSHub
                     return true;
                 case Key.Tab:
                     key = new key_dotnet(ViSpecialKey.Tab, bCtrl, bShift);
+                    return true;
+                case Key.Space:
+                    key = new key_dotnet(' ', bCtrl);
                     return true;
             }
             foreach (CLI_Helper.KeyProcessHelper.InternalKey k in m_lstKeysIntercepted_NI)

@@ -171,10 +171,10 @@ namespace VSHub
                         // A column of uint.MaxValue marks "end of line"; it is replaced with the
                         // snapshot line's length so it converts to a real snapshot point.
                         if (posWPFSelBeg.Col == uint.MaxValue)
-                            posWPFSelBeg.Col = (uint)m_qView.ViewWPF.TextSnapshot.GetLineFromLineNumber((int)m_posSelBeg.Line).Length;
+                            posWPFSelBeg.Col = (uint)m_qView.ViewWPF.TextSnapshot.GetLineFromLineNumber((int)posWPFSelBeg.Line).Length;
 
                         if (posWPFSelEnd.Col == uint.MaxValue)
-                            posWPFSelEnd.Col = (uint)m_qView.ViewWPF.TextSnapshot.GetLineFromLineNumber((int)m_posSelEnd.Line).Length;
+                            posWPFSelEnd.Col = (uint)m_qView.ViewWPF.TextSnapshot.GetLineFromLineNumber((int)posWPFSelEnd.Line).Length;
 
                         switch (m_typeSel)
                         {

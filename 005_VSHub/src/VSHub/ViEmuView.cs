@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Text;
@@ -18,6 +19,10 @@ namespace VSHub
         IWpfTextView m_qViewWPF;
         IVsTextView m_qViewLegacy;
         bool m_bStale;
+        /// <summary>
+        /// Every open view, so that enabling or disabling the extension reaches their carets.
+        /// </summary>
+        static readonly List<ViEmuView> ms_lstViews = new List<ViEmuView>();
 
         public ViEmuView(ViEmuBuffer _qBuffer, IWpfTextView _qViewWPF, IVsTextView _qViewLegacy)
         {
@@ -57,8 +62,36 @@ namespace VSHub
             if (m_qViewWPF != null)
             {
                 InitializeCaret();
+                // Lines that scroll into view get their search highlights.
+                m_qViewWPF.LayoutChanged += (s, e) => Search.IHLS_Refresh();
             }
             m_qBuffer.AddView(this);
+            ms_lstViews.Add(this);
+        }
+
+        /// <summary>
+        /// While the extension is not active every view shows the editor's own caret; views opened
+        /// meanwhile read the same switch.
+        /// </summary>
+        public static void EnableCarets(bool _bEnable)
+        {
+            ViEmuModule.s_bUseViEmuCaret = _bEnable;
+            foreach (ViEmuView qView in ms_lstViews)
+            {
+                if (qView.Caret != null)
+                {
+                    qView.EnableCaretAdornment(_bEnable);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Kept apart because the caret needs WPF.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        void EnableCaretAdornment(bool _bEnable)
+        {
+            Caret.EnableAdornment(_bEnable);
         }
 
         /// <summary>
@@ -95,7 +128,12 @@ namespace VSHub
             {
                 UpdateVSCaretPos();
             }
-            Selection.UpdateVSSelection();
+            // Leaving a selection clears the editor's, so a view without a WPF view (the tests')
+            // hands on only a selection.
+            if (m_qViewWPF != null || Selection.HaveInternalSel())
+            {
+                Selection.UpdateVSSelection();
+            }
         }
 
         /// <summary>
@@ -164,6 +202,7 @@ namespace VSHub
                 Search.Dispose();
                 BufferOps.Dispose();
                 m_qBuffer.RemoveView(this);
+                ms_lstViews.Remove(this);
             }
         }
     }

@@ -17,7 +17,7 @@ namespace VTUIHelper
 
         public EnterLicense()
         {
-            Title = "Enter licence";
+            Title = "Enter license";
             SizeToContent = SizeToContent.WidthAndHeight;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
@@ -48,7 +48,7 @@ namespace VTUIHelper
         {
             if (!LicenceServer.CheckKey(m_qName.Text, m_qKey.Text))
             {
-                MessageBox.Show(this, "The licence key was not accepted.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, "The license key was not accepted.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             using (RegistryKey qKey = Registry.CurrentUser.CreateSubKey(@"Software\" + LicenseData.ShortNameForNewKey))
