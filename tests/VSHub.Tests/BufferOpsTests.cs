@@ -28,15 +28,15 @@ public class BufferOpsTests
     }
 
     [Fact]
-    public void JoinWithSpaceDropsBlanksAndJoinWithoutDropsAllWhiteSpace()
+    public void JoinWithSpaceDropsBlanksAndJoinWithoutKeepsThem()
     {
         ViEmuView qView = TestEnvironment.MakeView("a\r\n \t b\r\n\t c");
         qView.BufferOps.JoinLines(0);
         Assert.Equal("a b\r\n\t c", TestEnvironment.Text(qView));
         qView.BufferOps.JoinLines(0, false);
-        Assert.Equal("a bc", TestEnvironment.Text(qView));
+        Assert.Equal("a b\t c", TestEnvironment.Text(qView));
         qView.BufferOps.JoinLines(0);
-        Assert.Equal("a bc", TestEnvironment.Text(qView));
+        Assert.Equal("a b\t c", TestEnvironment.Text(qView));
     }
 
     [Fact]

@@ -57,7 +57,9 @@ namespace VSHub
                     m_bVisualAssistPresent = true;
                 }
               }
+              pkgKey.Close();
             }
+            pkgSubKey.Close();
           }
         }
 

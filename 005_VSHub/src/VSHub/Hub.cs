@@ -288,14 +288,6 @@ namespace VSHub
             return FirstColumnNotSkipped(_qSnapshot, _line, ch => ch == ' ' || ch == '\t');
         }
 
-        /// <summary>
-        /// The first column of the line that is not white space of any kind.
-        /// </summary>
-        public ViEmuPos FirstNonWhiteSpaceInLineFromLineno(ITextSnapshot _qSnapshot, uint _line)
-        {
-            return FirstColumnNotSkipped(_qSnapshot, _line, Char.IsWhiteSpace);
-        }
-
         static ViEmuPos FirstColumnNotSkipped(ITextSnapshot _qSnapshot, uint _line, Func<char, bool> _fnSkip)
         {
             string strLine = _qSnapshot.GetLineFromLineNumber((int)_line).GetText();

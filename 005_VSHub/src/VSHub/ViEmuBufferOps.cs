@@ -178,15 +178,15 @@ namespace VSHub
                 if (_bRemoveExtraWhiteSpace)
                 {
                     // With extra whitespace removal, leading whitespace of the next line is
-                    // dropped and a single space is inserted. Otherwise the text is joined
-                    // directly after whatever the second utility call skips.
+                    // dropped and a single space is inserted. Otherwise the next line is joined
+                    // as it stands, its leading whitespace kept.
                     nextFirstPos = Hub.Get().Util.FirstNonSpaceInLineFromLineno(m_qView.Buffer.VsBuffer.CurrentSnapshot, _line + 1);
                     // insert a space so that the joined lines don't run together
                     strToInsert = " ";
                 }
                 else
                 {
-                    nextFirstPos = Hub.Get().Util.FirstNonWhiteSpaceInLineFromLineno(m_qView.Buffer.VsBuffer.CurrentSnapshot, _line + 1);
+                    nextFirstPos = new ViEmuPos(_line + 1, 0);
                     strToInsert = "";
                 }
 

@@ -112,11 +112,14 @@ namespace VSHub
       }
 
       /// <summary>
-      /// Empty, so Dispose(true) releases nothing; event handlers attached in AttachToView stay
-      /// attached.
+      /// Removes the handlers that AttachToView attached and stops the blink timer, so the view
+      /// no longer holds or redraws a disposed caret.
       /// </summary>
       void ReleaseResources()
       {
+         if (m_bViemuCaretEnabled)
+            DetachFromView();
+         m_qBlinkTimer.Stop();
       }
 
       /// <summary>
@@ -729,9 +732,10 @@ namespace VSHub
                // Invert the background color
                caretColor = ~items[0].crBackground;
             }
+            fontAndColorStorage.CloseCategory();
          }
 
-         System.Drawing.Color drawingColor = System.Drawing.Color.FromArgb((int)caretColor);
+         System.Drawing.Color drawingColor = System.Drawing.ColorTranslator.FromWin32((int)caretColor);
          // Fixed alpha of 128, half transparent, so the character under the caret stays readable.
          System.Windows.Media.Color mediaColor = System.Windows.Media.Color.FromArgb(128, drawingColor.R, drawingColor.G, drawingColor.B);
 

@@ -642,6 +642,7 @@ namespace VSHub
             else
             {
                 Dispose_Managed();
+                Dispose_Unmanaged();
             }
         }
 

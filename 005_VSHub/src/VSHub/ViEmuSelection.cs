@@ -518,6 +518,8 @@ namespace VSHub
 
         protected virtual void Dispose(bool disposing)
         {
+            if (disposing && WpfSelection() != null)
+                WpfSelection().SelectionChanged -= OnSelectionChanged;
         }
 
         public void Dispose()
