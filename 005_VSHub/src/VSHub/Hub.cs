@@ -285,14 +285,9 @@ namespace VSHub
         /// </summary>
         public ViEmuPos FirstNonSpaceInLineFromLineno(ITextSnapshot _qSnapshot, uint _line)
         {
-            return FirstColumnNotSkipped(_qSnapshot, _line, ch => ch == ' ' || ch == '\t');
-        }
-
-        static ViEmuPos FirstColumnNotSkipped(ITextSnapshot _qSnapshot, uint _line, Func<char, bool> _fnSkip)
-        {
             string strLine = _qSnapshot.GetLineFromLineNumber((int)_line).GetText();
             int iCol = 0;
-            while (iCol < strLine.Length && _fnSkip(strLine[iCol]))
+            while (iCol < strLine.Length && (strLine[iCol] == ' ' || strLine[iCol] == '\t'))
             {
                 ++iCol;
             }
