@@ -37,7 +37,7 @@ namespace VSHub
             m_lstHLSearchMarkers = new List<ViEmuHLSearchTagger>();
 
             m_qView = null;
-            m_pHLSearch = (search_t*)0;
+            m_pHLSearch = null;
             m_highlighting = false;
             m_has_HLSearch = false;
 
@@ -79,17 +79,16 @@ namespace VSHub
             // This 16-byte block is owned by this object and is released in Dispose_Unmanaged with
             // the same size.
             search_t* pHLSearch = (search_t*)Module1.@new(16u);
-            search_t* ptr;
+            search_t* pSearch;
             try
             {
-                bool flag = pHLSearch != null;
-                if (flag)
+                if (pHLSearch != null)
                 {
-                    ptr = Module1.ajj(pHLSearch);
+                    pSearch = Module1.ajj(pHLSearch);
                 }
                 else
                 {
-                    ptr = (search_t*)0;
+                    pSearch = null;
                 }
             }
             catch
@@ -99,7 +98,7 @@ namespace VSHub
                 Module1.delete(pHLSearch, 16u);
                 throw;
             }
-            m_pHLSearch = ptr;
+            m_pHLSearch = pSearch;
         }
 
         public unsafe void HighlightSearch(search_t* pSearch, [MarshalAs(UnmanagedType.U1)] bool ignorecase, [MarshalAs(UnmanagedType.U1)] bool smartcase)
@@ -110,9 +109,9 @@ namespace VSHub
             if (!m_has_HLSearch || !m_highlighting || !Module1.aze(pSearch, m_pHLSearch) || (ignorecase != m_HLSearch_ignorecase) || (smartcase != m_HLSearch_smartcase))
             {
                 Module1.ays((gg*)m_pHLSearch, (gg*)pSearch);
-                *(byte*)((long)m_pHLSearch + 12L) = *(byte*)((long)pSearch + 12L);
-                *(byte*)((long)m_pHLSearch + 13L) = *(byte*)((long)pSearch + 13L);
-                *(byte*)((long)m_pHLSearch + 14L) = *(byte*)((long)pSearch + 14L);
+                m_pHLSearch->m_bBackward = pSearch->m_bBackward;
+                m_pHLSearch->m_bIgnoreCase = pSearch->m_bIgnoreCase;
+                m_pHLSearch->m_bMatchCase = pSearch->m_bMatchCase;
                 Module1.azd(m_pHLSearch, false);
                 m_has_HLSearch = true;
                 m_HLSearch_ignorecase = ignorecase;
@@ -120,9 +119,9 @@ namespace VSHub
                 if (Module1.avv(Module1.avu(Hub.Get().GetViCore()), ViOption.ViHighlightSearch))
                 {
                     uint line = m_qView.Buffer.GetLineCount() - 1u;
-                    ViEmuPos top = new ViEmuPos(line, m_qView.Buffer.GetLineLength(line));
-                    ViEmuPos bottom = new ViEmuPos(0u, 0u);
-                    InternalHighlightSearch(bottom, top);
+                    ViEmuPos bufferEnd = new ViEmuPos(line, m_qView.Buffer.GetLineLength(line));
+                    ViEmuPos bufferStart = new ViEmuPos(0u, 0u);
+                    InternalHighlightSearch(bufferStart, bufferEnd);
                     m_highlighting = true;
                     m_ihls_active = true;
                     IHLS_Refresh();
@@ -140,17 +139,17 @@ namespace VSHub
         public void SetIncSearch(ViEmuPos start, ViEmuPos after_end)
         {
             ViEmuRange range = new ViEmuRange(start, after_end, TextRangeType.ViChar);
-            foreach (ViEmuClassifier current in m_qView.Buffer.GetClassifiers())
+            foreach (ViEmuClassifier classifier in m_qView.Buffer.GetClassifiers())
             {
-                current.Set_IncSearchRange(range);
+                classifier.Set_IncSearchRange(range);
             }
         }
 
         public void RemoveIncSearch()
         {
-            foreach (ViEmuClassifier current in m_qView.Buffer.GetClassifiers())
+            foreach (ViEmuClassifier classifier in m_qView.Buffer.GetClassifiers())
             {
-                current.Clear_IncSearchRange();
+                classifier.Clear_IncSearchRange();
             }
         }
 
@@ -164,24 +163,24 @@ namespace VSHub
             int countUndoGroups = m_qView.Buffer.UndoManager.GetCountUndoGroups();
             if (0 < countUndoGroups)
             {
-                int num = countUndoGroups;
+                int remaining = countUndoGroups;
                 do
                 {
                     m_qView.Buffer.UndoManager.EndUndoGroup();
-                    num--;
+                    remaining--;
                 }
-                while ((uint)num > 0u);
+                while (remaining > 0);
             }
             IHLS_Refresh();
             if (0 < countUndoGroups)
             {
-                int num = countUndoGroups;
+                int remaining = countUndoGroups;
                 do
                 {
                     m_qView.Buffer.UndoManager.BegUndoGroup();
-                    num--;
+                    remaining--;
                 }
-                while ((uint)num > 0u);
+                while (remaining > 0);
             }
         }
 
@@ -194,17 +193,15 @@ namespace VSHub
         {
             if ((m_qView.Buffer != null) && m_qView.Buffer.UndoManager != null && !m_qView.Buffer.UndoManager.HasUndoGroups() && !m_qView.Buffer.UndoManager.hasInternalUndoGroups() && m_ihls_active)
             {
-                ITextSnapshotLine lineFromViScreenLine = Module1.asm(m_qView.ViewWPF, ViScreenLine.W_TOP);
-                ITextSnapshotLine lineFromViScreenLine2 = Module1.asm(m_qView.ViewWPF, ViScreenLine.W_BOTTOM);
-                ViEmuPos viEmuPosFromSnapshotPoint = Conversions.ViEmuPosFromSnapshotPoint(lineFromViScreenLine.Start);
-                ViEmuPos viEmuPosFromSnapshotPoint2 = Conversions.ViEmuPosFromSnapshotPoint(lineFromViScreenLine2.End);
-                ViEmuPos viEmuPos = viEmuPosFromSnapshotPoint2;
-                ViEmuPos viEmuPos2 = viEmuPosFromSnapshotPoint;
-                uint ending = viEmuPos.Line;
-                uint beginning = viEmuPos2.Line;
+                ITextSnapshotLine topLine = Module1.asm(m_qView.ViewWPF, ViScreenLine.W_TOP);
+                ITextSnapshotLine bottomLine = Module1.asm(m_qView.ViewWPF, ViScreenLine.W_BOTTOM);
+                ViEmuPos top = Conversions.ViEmuPosFromSnapshotPoint(topLine.Start);
+                ViEmuPos bottom = Conversions.ViEmuPosFromSnapshotPoint(bottomLine.End);
+                uint ending = bottom.Line;
+                uint beginning = top.Line;
                 if (!IHLS_IsFullyInState((int)beginning, (int)ending, IHLSRegionState.IHLS_DONE))
                 {
-                    LowLevelRescanHLS(viEmuPosFromSnapshotPoint, viEmuPosFromSnapshotPoint2);
+                    LowLevelRescanHLS(top, bottom);
                     IHLS_Mark((int)beginning, (int)ending, IHLSRegionState.IHLS_DONE);
                 }
             }
@@ -216,44 +213,42 @@ namespace VSHub
             {
                 if (m_HLSearch_batched_update)
                 {
-                    int num = (int)(new_end.Line - old_end.Line);
-                    if (num > 0)
+                    int lineDelta = (int)(new_end.Line - old_end.Line);
+                    if (lineDelta > 0)
                     {
                         uint upd_to = m_HLSearch_upd_to;
-                        bool flag = start.Line <= upd_to;
-                        if (flag)
+                        if (start.Line <= upd_to)
                         {
-                            m_HLSearch_upd_to = upd_to + (uint)num;
+                            m_HLSearch_upd_to = upd_to + (uint)lineDelta;
                         }
                     }
                     else
                     {
                         uint upd_to = m_HLSearch_upd_to;
-                        bool flag2 = start.Line <= upd_to;
-                        if (flag2)
+                        if (start.Line <= upd_to)
                         {
-                            m_HLSearch_upd_to = Module1.aux(upd_to, (uint)(-num));
+                            m_HLSearch_upd_to = Module1.aux(upd_to, (uint)(-lineDelta));
                         }
                     }
                     // Widens the collected range so it includes both the start line and the new
                     // end line of the edit.
-                    uint line = start.Line;
-                    if (line < m_HLSearch_upd_from)
+                    uint startLine = start.Line;
+                    if (startLine < m_HLSearch_upd_from)
                     {
-                        m_HLSearch_upd_from = line;
+                        m_HLSearch_upd_from = startLine;
                     }
-                    if (line > m_HLSearch_upd_to)
+                    if (startLine > m_HLSearch_upd_to)
                     {
-                        m_HLSearch_upd_to = line;
+                        m_HLSearch_upd_to = startLine;
                     }
-                    uint line2 = new_end.Line;
-                    if (line2 < m_HLSearch_upd_from)
+                    uint endLine = new_end.Line;
+                    if (endLine < m_HLSearch_upd_from)
                     {
-                        m_HLSearch_upd_from = line2;
+                        m_HLSearch_upd_from = endLine;
                     }
-                    if (line2 > m_HLSearch_upd_to)
+                    if (endLine > m_HLSearch_upd_to)
                     {
-                        m_HLSearch_upd_to = line2;
+                        m_HLSearch_upd_to = endLine;
                     }
                 }
                 else
@@ -261,14 +256,12 @@ namespace VSHub
                     // Without batching, the edited lines plus the line above are marked at once,
                     // and the visible part is rescanned.
                     ViEmuPos top = new ViEmuPos(start.Line, 0u);
-                    ViEmuPos viEmuPos = new ViEmuPos(new_end.Line, m_qView.Buffer.GetLineLength(new_end.Line));
-                    uint line3 = top.Line;
-                    bool flag3 = line3 != 0u;
-                    if (flag3)
+                    ViEmuPos end = new ViEmuPos(new_end.Line, m_qView.Buffer.GetLineLength(new_end.Line));
+                    if (top.Line != 0u)
                     {
-                        top.Line = line3 - 1u;
+                        top.Line--;
                     }
-                    InternalHighlightSearch(top, viEmuPos);
+                    InternalHighlightSearch(top, end);
                     IHLS_Refresh();
                 }
             }
@@ -300,15 +293,15 @@ namespace VSHub
             // ClearHLSearchRanges clears both sets.
             if (Module1.aaf)
             {
-                foreach (ViEmuHLSearchTagger current in m_lstHLSearchMarkers)
+                foreach (ViEmuHLSearchTagger tagger in m_lstHLSearchMarkers)
                 {
-                    current.AddMarker(beg_line, beg_col, end_line, end_col);
+                    tagger.AddMarker(beg_line, beg_col, end_line, end_col);
                 }
                 return;
             }
-            foreach (ViEmuClassifier current2 in m_qView.Buffer.GetClassifiers())
+            foreach (ViEmuClassifier classifier in m_qView.Buffer.GetClassifiers())
             {
-                current2.Add_HLSearchRange(range);
+                classifier.Add_HLSearchRange(range);
             }
         }
 
@@ -350,15 +343,13 @@ namespace VSHub
                     // marked.
                     if (upd_to >= upd_from)
                     {
-                        uint num = m_HLSearch_upd_from;
-                        bool flag = num != 0u;
-                        if (flag)
+                        if (m_HLSearch_upd_from != 0u)
                         {
-                            m_HLSearch_upd_from = num - 1u;
+                            m_HLSearch_upd_from--;
                         }
                         ViEmuPos top = new ViEmuPos(m_HLSearch_upd_from, 0u);
-                        ViEmuPos viEmuPos = new ViEmuPos(m_HLSearch_upd_to, m_qView.Buffer.GetLineLength(m_HLSearch_upd_to));
-                        InternalHighlightSearch(top, viEmuPos);
+                        ViEmuPos end = new ViEmuPos(m_HLSearch_upd_to, m_qView.Buffer.GetLineLength(m_HLSearch_upd_to));
+                        InternalHighlightSearch(top, end);
                         IHLS_Refresh();
                     }
                 }
@@ -370,17 +361,17 @@ namespace VSHub
 
         private void InternalHighlightSearch(ViEmuPos from, ViEmuPos to)
         {
-            int num = (int)from.Line;
-            if (0 < num)
+            int first = (int)from.Line;
+            if (0 < first)
             {
-                num--;
+                first--;
             }
-            int num2 = (int)to.Line;
-            if (num2 < (int)(m_qView.Buffer.GetLineCount() - 1u))
+            int last = (int)to.Line;
+            if (last < (int)(m_qView.Buffer.GetLineCount() - 1u))
             {
-                num2++;
+                last++;
             }
-            IHLS_Mark(num, num2, IHLSRegionState.IHLS_PENDING_RESCAN);
+            IHLS_Mark(first, last, IHLSRegionState.IHLS_PENDING_RESCAN);
         }
 
         /// <summary>
@@ -390,22 +381,19 @@ namespace VSHub
         /// </summary>
         private void IHLS_Mark(int first, int last, IHLSRegionState state)
         {
-            int num = 0;
+            int index = 0;
             if (0 < m_lIHLSRegions.Count)
             {
                 do
                 {
-                    IHLSRegion value = m_lIHLSRegions[num];
+                    IHLSRegion value = m_lIHLSRegions[index];
                     int end = value.end;
-                    bool flag = end >= first;
-                    if (flag)
+                    if (end >= first)
                     {
                         int start = value.start;
-                        bool flag2 = start <= last;
-                        if (flag2)
+                        if (start <= last)
                         {
-                            bool flag3 = start < first;
-                            if (flag3)
+                            if (start < first)
                             {
                                 if (end < last)
                                 {
@@ -418,11 +406,11 @@ namespace VSHub
                                     // next, but its start is last + 1, so it is left unchanged.
                                     if (end > last)
                                     {
-                                        IHLSRegion item = default(IHLSRegion);
-                                        item.start = last + 1;
-                                        item.end = end;
-                                        item.state = value.state;
-                                        m_lIHLSRegions.Insert(num + 1, item);
+                                        IHLSRegion tail = default(IHLSRegion);
+                                        tail.start = last + 1;
+                                        tail.end = end;
+                                        tail.state = value.state;
+                                        m_lIHLSRegions.Insert(index + 1, tail);
                                     }
                                     value.end = first - 1;
                                 }
@@ -442,38 +430,37 @@ namespace VSHub
                             }
                         }
                     }
-                    m_lIHLSRegions[num] = value;
-                    num++;
+                    m_lIHLSRegions[index] = value;
+                    index++;
                 }
-                while (num < m_lIHLSRegions.Count);
+                while (index < m_lIHLSRegions.Count);
             }
             IHLS_RemoveEmpty();
-            IHLSRegion item2 = default(IHLSRegion);
-            item2.start = first;
-            item2.end = last;
-            item2.state = state;
-            int num2 = 0;
+            IHLSRegion region = default(IHLSRegion);
+            region.start = first;
+            region.end = last;
+            region.state = state;
+            int insertAt = 0;
             if (0 < m_lIHLSRegions.Count)
             {
-                int end2 = item2.end;
                 // Finds the first region that starts after last. The new region goes just before
                 // it, or at the end if there is none.
-                while (m_lIHLSRegions[num2].start <= end2)
+                while (m_lIHLSRegions[insertAt].start <= region.end)
                 {
-                    num2++;
-                    if (num2 >= m_lIHLSRegions.Count)
+                    insertAt++;
+                    if (insertAt >= m_lIHLSRegions.Count)
                     {
-                        m_lIHLSRegions.Add(item2);
+                        m_lIHLSRegions.Add(region);
                         IHLS_CoalesceContiguous();
                         IHLS_RemoveEmpty();
                         return;
                     }
                 }
-                m_lIHLSRegions.Insert(num2, item2);
+                m_lIHLSRegions.Insert(insertAt, region);
             }
             else
             {
-                m_lIHLSRegions.Add(item2);
+                m_lIHLSRegions.Add(region);
             }
             IHLS_CoalesceContiguous();
             IHLS_RemoveEmpty();
@@ -485,23 +472,22 @@ namespace VSHub
         /// </summary>
         private void IHLS_RemoveEmpty()
         {
-            int num = 0;
+            int index = 0;
             if (0 < m_lIHLSRegions.Count)
             {
                 do
                 {
-                    IHLSRegion iHLSRegion = m_lIHLSRegions[num];
-                    bool flag = iHLSRegion.end <= iHLSRegion.start;
-                    if (flag)
+                    IHLSRegion region = m_lIHLSRegions[index];
+                    if (region.end <= region.start)
                     {
-                        m_lIHLSRegions.RemoveAt(num);
+                        m_lIHLSRegions.RemoveAt(index);
                     }
                     else
                     {
-                        num++;
+                        index++;
                     }
                 }
-                while (num < m_lIHLSRegions.Count);
+                while (index < m_lIHLSRegions.Count);
             }
         }
 
@@ -512,37 +498,35 @@ namespace VSHub
         /// </summary>
         private void IHLS_CoalesceContiguous()
         {
-            int num = 0;
+            int index = 0;
             if (0 < m_lIHLSRegions.Count)
             {
-                int num2 = 1;
+                int nextIndex = 1;
                 do
                 {
-                    IHLSRegion value = m_lIHLSRegions[num];
-                    bool flag = num2 != m_lIHLSRegions.Count;
-                    if (flag)
+                    IHLSRegion value = m_lIHLSRegions[index];
+                    if (nextIndex != m_lIHLSRegions.Count)
                     {
-                        IHLSRegion item = m_lIHLSRegions[num2];
-                        bool flag2 = item.start == value.end + 1 && value.state == item.state;
-                        if (flag2)
+                        IHLSRegion next = m_lIHLSRegions[nextIndex];
+                        if (next.start == value.end + 1 && value.state == next.state)
                         {
-                            item.start = value.start;
-                            m_lIHLSRegions[num2] = item;
-                            m_lIHLSRegions.RemoveAt(num);
+                            next.start = value.start;
+                            m_lIHLSRegions[nextIndex] = next;
+                            m_lIHLSRegions.RemoveAt(index);
                         }
                         else
                         {
-                            num++;
-                            num2++;
+                            index++;
+                            nextIndex++;
                         }
                     }
                     else
                     {
-                        num++;
-                        num2++;
+                        index++;
+                        nextIndex++;
                     }
                 }
-                while (num < m_lIHLSRegions.Count);
+                while (index < m_lIHLSRegions.Count);
             }
         }
 
@@ -555,23 +539,19 @@ namespace VSHub
         [return: MarshalAs(UnmanagedType.U1)]
         private bool IHLS_IsFullyInState(int first, int last, IHLSRegionState state)
         {
-            foreach (IHLSRegion current in m_lIHLSRegions)
+            foreach (IHLSRegion region in m_lIHLSRegions)
             {
-                int end = current.end;
-                bool flag = end >= first;
-                if (flag)
+                int end = region.end;
+                if (end >= first)
                 {
-                    int start = current.start;
-                    bool flag2 = start <= last;
-                    if (flag2)
+                    int start = region.start;
+                    if (start <= last)
                     {
-                        bool flag3 = current.state != state;
-                        if (flag3)
+                        if (region.state != state)
                         {
                             break;
                         }
-                        bool flag4 = first >= start && last <= end;
-                        if (flag4)
+                        if (first >= start && last <= end)
                         {
                             return true;
                         }
@@ -591,27 +571,27 @@ namespace VSHub
         {
             if (Module1.aaf)
             {
-                foreach (ViEmuHLSearchTagger current in m_lstHLSearchMarkers)
+                foreach (ViEmuHLSearchTagger tagger in m_lstHLSearchMarkers)
                 {
-                    current.RemoveMarkers(range.Start, range.End);
+                    tagger.RemoveMarkers(range.Start, range.End);
                 }
                 return;
             }
-            foreach (ViEmuClassifier current2 in m_qView.Buffer.GetClassifiers())
+            foreach (ViEmuClassifier classifier in m_qView.Buffer.GetClassifiers())
             {
-                current2.Remove_HLSearchRanges(range);
+                classifier.Remove_HLSearchRanges(range);
             }
         }
 
         private void ClearHLSearchRanges()
         {
-            foreach (ViEmuHLSearchTagger current in m_lstHLSearchMarkers)
+            foreach (ViEmuHLSearchTagger tagger in m_lstHLSearchMarkers)
             {
-                current.ClearMarkers();
+                tagger.ClearMarkers();
             }
-            foreach (ViEmuClassifier current2 in m_qView.Buffer.GetClassifiers())
+            foreach (ViEmuClassifier classifier in m_qView.Buffer.GetClassifiers())
             {
-                current2.Clear_HLSearchRanges();
+                classifier.Clear_HLSearchRanges();
             }
         }
 
