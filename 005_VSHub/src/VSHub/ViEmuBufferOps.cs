@@ -190,11 +190,11 @@ namespace VSHub
                     strToInsert = "";
                 }
 
-                SnapshotPoint end2 = lineNext.Start;
-                SnapshotPoint start2 = lineCur.End;
+                SnapshotPoint nextLineStart = lineNext.Start;
+                SnapshotPoint curLineEnd = lineCur.End;
                 // The span runs from the end of the current line, which includes the line break,
                 // up to the first kept column of the next line. It is then replaced in one edit.
-                Span sp = Span.FromBounds(start2, end2 + (int)nextFirstPos.Col);
+                Span sp = Span.FromBounds(curLineEnd, nextLineStart + (int)nextFirstPos.Col);
                 try
                 {
                     m_qView.Buffer.ReplaceText(sp, strToInsert);

@@ -386,8 +386,7 @@ namespace VSHub
                {
                   // In text input mode the custom caret is detached and the editor caret is shown;
                   // any other mode re-attaches it.
-                  uint bEnable = ((Hub.Get().GetViMode() == ViMode.NGVIEMU_TEXT_INPUT) ? 0u : 1u);
-                  this.EnableAdornment((bEnable != 0));
+                  this.EnableAdornment(Hub.Get().GetViMode() != ViMode.NGVIEMU_TEXT_INPUT);
                }
             }
 

@@ -30,7 +30,7 @@ namespace VSHub
         /// <summary>
         /// Holds a single resolved key of the same type that fills the intercepted-key list.
         /// </summary>
-        CLI_Helper.KeyProcessHelper.InternalKey m_k;
+        CLI_Helper.KeyProcessHelper.InternalKey m_resolvedKey;
         /// <summary>
         /// Rebuilt from scratch on every layout change. Because it is readonly, the list is cleared
         /// and refilled in place rather than replaced.
@@ -62,7 +62,7 @@ namespace VSHub
         /// Removes the layout-change handler added in Initialize. A fresh delegate over the same
         /// instance method compares equal, so it matches the one registered.
         /// </summary>
-        private void bav()
+        private void RemoveInputLanguageHandler()
         {
             InputLanguageManager.Current.InputLanguageChanged -=
                 new InputLanguageEventHandler(OnInputLanguageChanged);
@@ -396,7 +396,7 @@ namespace VSHub
         protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] Boolean disposing) {
           if (disposing)
           {
-            bav();
+            RemoveInputLanguageHandler();
           }
         }
 

@@ -223,10 +223,8 @@ You can restore them later using VS's ""Reset Settings"" mechanism.
             try
             {
                 bool v_bViEmuEnabled = Hub.Get().IsViEmuActive();
-                // The byte is 1 when the emulator is currently off, so the written value is the
-                // opposite of the current state.
-                byte v_bActivation = ((v_bViEmuEnabled == false) ? (byte)1 : (byte)0);
-                Hub.Get().WritePreference(VSHub.Preference.PreferenceArea_EnablePlugin, (v_bActivation != 0));
+                // The written value is the opposite of the current state.
+                Hub.Get().WritePreference(VSHub.Preference.PreferenceArea_EnablePlugin, !v_bViEmuEnabled);
 
                 UpdateMenuCommandsState();
             }

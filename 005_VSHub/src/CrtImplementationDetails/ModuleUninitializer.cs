@@ -17,22 +17,22 @@ namespace CrtImplementationDetails {
 
         [SecuritySafeCritical]
         internal void AddHandler(EventHandler handler) {
-            Boolean flag = false;
+            Boolean lockTaken = false;
             // Prepares the constrained region so the finally that releases the lock can run even
             // under resource pressure.
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                // The flag is set only when the lock is really taken, so the finally releases it
+                // lockTaken is set only when the lock is really taken, so the finally releases it
                 // only in that case.
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // The handler is prepared now so it can be invoked during unload without further
                 // JIT work.
                 RuntimeHelpers.PrepareDelegate(handler);
                 Push(handler);
             }
             finally {
-                if (flag) {
+                if (lockTaken) {
                     Monitor.Exit(@lock);
                 }
             }
@@ -56,11 +56,11 @@ namespace CrtImplementationDetails {
         [SecurityCritical]
         [PrePrepareMethod]
         private void SingletonDomainUnload(Object source, EventArgs arguments) {
-            Boolean flag = false;
+            Boolean lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
                 RuntimeHelpers.PrepareConstrainedRegions();
-                Monitor.Enter(@lock, ref flag);
+                Monitor.Enter(@lock, ref lockTaken);
                 // Stack enumeration yields the most recently added handler first, so handlers run
                 // in reverse order of registration.
                 IEnumerator enumerator = GetEnumerator();
@@ -77,7 +77,7 @@ namespace CrtImplementationDetails {
                 }
             }
             finally {
-                if (flag) {
+                if (lockTaken) {
                     Monitor.Exit(@lock);
                 }
             }
